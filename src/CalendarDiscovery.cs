@@ -7,6 +7,7 @@ using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using UnityEngine.UIElements;
 using UnityEngine;
+using Label = UnityEngine.UIElements.Label;
 
 namespace SexyCalendar
 {
@@ -1593,8 +1594,8 @@ namespace SexyCalendar
         }
 
         /// <summary>
-        /// s_order becomes: gear, then saved buttons by saved order, then unsaved ones in discovery
-        /// order. It is only rewritten when the result differs.
+        /// s_order becomes: gear, then saved buttons by saved order, then unsaved ones shown in
+        /// discovery order. It is only rewritten when the result differs.
         /// </summary>
         private static void SynchronizeOrder(List<CalendarButtonSnapshot> eligible)
         {
@@ -1622,6 +1623,13 @@ namespace SexyCalendar
             if (settings != null)
             {
                 unordered.Remove(settings);
+            }
+
+            // s_order is the display order reversed when expanding left, so unsaved buttons are
+            // reversed too and still show in discovery order.
+            if (CalendarExpansionAnchor.ShouldExpandLeft)
+            {
+                unordered.Reverse();
             }
 
             var desired = new List<UiComponent>(eligible.Count);
