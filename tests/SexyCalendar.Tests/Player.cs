@@ -1,0 +1,79 @@
+using System.Collections.Generic;
+using System.Linq;
+using SexyCalendar.Example;
+using UnityEngine.UIElements;
+
+namespace SexyCalendar.Tests
+{
+    /// <summary>What a player does and sees: input sent to elements, and the calendar and windows read back.</summary>
+    internal static class Player
+    {
+        internal const string GearIcon = "Assets/Unity/UserInterface/General/Calendar_Time.svg";
+
+        internal static GameHost LoadedHost(int frames = 5)
+        {
+            var host = new GameHost();
+            host.Load();
+            host.Frames(frames);
+            return host;
+        }
+
+        internal static void Click(VisualElement element) => element.SendEvent(new ClickEvent());
+
+        internal static void PointerUp(VisualElement element, int button) => element.SendEvent(new PointerUpEvent { button = button });
+
+        /// <summary>The element and all below it, depth first.</summary>
+        internal static IEnumerable<VisualElement> Walk(VisualElement root)
+        {
+            yield return root;
+            for (int i = 0; i < root.childCount; i++)
+            {
+                foreach (VisualElement element in Walk(root[i]))
+                {
+                    yield return element;
+                }
+            }
+        }
+
+        internal static IEnumerable<string> Texts(VisualElement root) =>
+            Walk(root).OfType<TextElement>().Select(label => label.text);
+
+        /// <summary>The first text element showing exactly this text (a ButtonText's text is its clickable root).</summary>
+        internal static TextElement Text(VisualElement root, string text) =>
+            Walk(root).OfType<TextElement>().FirstOrDefault(label => label.text == text);
+
+        /// <summary>The asset name of an element's own icon: its first descendant with a background image.</summary>
+        internal static string IconOf(VisualElement element)
+        {
+            foreach (VisualElement e in Walk(element))
+            {
+                Background image = e.resolvedStyle.backgroundImage;
+                if (image.texture != null) return image.texture.name;
+                if (image.vectorImage != null) return image.vectorImage.name;
+            }
+            return null;
+        }
+
+        internal static VisualElement Gear(GameHost host) =>
+            Walk(host.SpeedRow.RootElement).First(e => IconOf(e) == GearIcon && e.parent == host.SpeedRow.RootElement);
+
+        /// <summary>The speed row's controls in screen order, as icon name (or text) of the shown ones.</summary>
+        internal static List<string> ShownRow(GameHost host)
+        {
+            var shown = new List<string>();
+            VisualElement row = host.SpeedRow.RootElement;
+            for (int i = 0; i < row.childCount; i++)
+            {
+                if (row[i].resolvedStyle.display != DisplayStyle.None)
+                {
+                    shown.Add(ShortName(IconOf(row[i]) ?? Texts(row[i]).FirstOrDefault()));
+                }
+            }
+            return shown;
+        }
+
+        /// <summary>"Assets/.../Pause128.png" becomes "Pause128".</summary>
+        internal static string ShortName(string path) =>
+            path == null ? null : System.IO.Path.GetFileNameWithoutExtension(path);
+    }
+}
