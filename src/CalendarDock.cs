@@ -288,6 +288,14 @@ namespace SexyCalendar
 
         private static void HandleSettingsPointerUp(PointerUpEvent evt)
         {
+            // Button 2 is the middle mouse button: it toggles the discovery window.
+            if (evt.button == 2)
+            {
+                SexyCalendarController.ToggleDiscoveryWindow();
+                evt.StopPropagation();
+                return;
+            }
+
             // Button 1 is the right mouse button. With collapsing off, right-click does nothing
             // here.
             if (evt.button != 1 || !CalendarDiscovery.CollapseFeatureEnabled)

@@ -1,0 +1,75 @@
+using System.Linq;
+using Mafi.Localization;
+using Mafi.Unity.UiToolkit.Component;
+using Mafi.Unity.UiToolkit.Library;
+using SexyCalendar.Example;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace SexyCalendar.Tests
+{
+    public class DiscoveryWindowTests
+    {
+        private const string Title = "Adaptive Calendar Buttons - Discovery";
+
+        /// <summary>The open discovery window's root, found by its title on the screen; null when closed.</summary>
+        private static VisualElement Window(GameHost host) =>
+            Player.Walk(host.UiRoot.RootElement).FirstOrDefault(e => e.parent == host.UiRoot.RootElement && Player.Text(e, Title) != null);
+
+        [Fact]
+        public void MiddleClickOnTheGearListsTheLiveButtonsAndRefreshRescans()
+        {
+            var host = new GameHost();
+            host.RegisterMod("Weather Mod", typeof(DiscoveryWindowTests).Assembly);
+            host.Load();
+            host.Frames(5);
+            VisualElement gear = Player.Gear(host);
+
+            Player.PointerUp(gear, 2);
+            VisualElement window = Window(host);
+            Assert.NotNull(window);
+            var texts = Player.Texts(window).ToList();
+            Assert.Contains("Button 1: row 1 | ButtonIconGlow | visible", texts);
+            Assert.Contains("Name: Toggle pause", texts);
+            Assert.Contains("Tooltip: Pause / resume (Space)", texts);
+            Assert.Contains("Name: Adaptive Calendar Buttons", texts);
+            Assert.Equal(6, texts.Count(t => t.StartsWith("Button ")));
+
+            // A button another mod adds shows after Refresh, before the periodic rescan.
+            int calls = 0;
+            host.SpeedRow.Add(new ButtonIconGlow("Assets/Weather.png", () => calls++).Tooltip("Forecast".AsLoc()));
+            Assert.DoesNotContain("Name: Weather Mod", Player.Texts(Window(host)));
+            Player.Click(Player.Text(Window(host), "Refresh"));
+            texts = Player.Texts(Window(host)).ToList();
+            Assert.Contains("Name: Weather Mod", texts);
+            Assert.Contains("Tooltip: Forecast", texts);
+            Assert.Equal(7, texts.Count(t => t.StartsWith("Button ")));
+
+            // Escape in the frame it opened is declined; a second middle click closes it.
+            Assert.False(host.PressEscape());
+            Assert.NotNull(Window(host));
+            Player.PointerUp(gear, 2);
+            Assert.Null(Window(host));
+
+            // Reopened, Escape a frame later closes it.
+            Player.PointerUp(gear, 2);
+            host.Frames(1);
+            Assert.True(host.PressEscape());
+            Assert.Null(Window(host));
+            Assert.Equal(0, calls);
+            host.Unload();
+        }
+
+        [Fact]
+        public void HiddenButtonsAreListedAsHidden()
+        {
+            GameHost host = Player.LoadedHost();
+            CalendarDiscovery.SetShown(CalendarDiscovery.Snapshot().Buttons[0], false);
+            Player.PointerUp(Player.Gear(host), 2);
+            var texts = Player.Texts(Window(host)).ToList();
+            Assert.Contains("Button 1: row 1 | ButtonIconGlow | hidden", texts);
+            Assert.Contains("Button 2: row 1 | ButtonIconGlow | visible", texts);
+            host.Unload();
+        }
+    }
+}
