@@ -73,10 +73,10 @@ namespace SexyCalendar
 
         private static string Unescape(string value)
         {
-            // Only the quote, backslash, newline and tab escapes are decoded; any other escape
-            // stays as written.
-            return value.Replace("\\\"", "\"").Replace("\\\\", "\\")
-                .Replace("\\n", "\n").Replace("\\t", "\t");
+            // Only the quote, backslash, newline and tab escapes are decoded, in one pass (so
+            // "\\n" stays a backslash and an n); any other escape stays as written.
+            return Regex.Replace(value, "\\\\([\"\\\\nt])", match => match.Groups[1].Value == "n" ? "\n"
+                : match.Groups[1].Value == "t" ? "\t" : match.Groups[1].Value);
         }
     }
 }
