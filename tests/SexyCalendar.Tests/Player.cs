@@ -72,6 +72,33 @@ namespace SexyCalendar.Tests
             return shown;
         }
 
+        /// <summary>The open settings window: the screen's child showing its title, or null.</summary>
+        internal static VisualElement SettingsWindow(GameHost host)
+        {
+            VisualElement screen = host.UiRoot.RootElement;
+            for (int i = 0; i < screen.childCount; i++)
+            {
+                if (Texts(screen[i]).Contains("Adaptive Calendar Buttons - Settings")) return screen[i];
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// In the settings window, the check box of column 0 (Enabled), 1 (View 1) or 2 (View 2) in the
+        /// row showing this text (a button's name, or the bulk footer's text); null for an empty cell.
+        /// </summary>
+        internal static VisualElement Toggle(GameHost host, string rowText, int column)
+        {
+            VisualElement cell = Text(SettingsWindow(host), rowText).parent.parent[column];
+            return cell.childCount > 0 ? cell[0] : null;
+        }
+
+        /// <summary>The bulk footer's check box of a column (its text reads "Undo last bulk change" after a bulk change).</summary>
+        internal static VisualElement BulkToggle(GameHost host, int column) =>
+            Toggle(host, Text(SettingsWindow(host), "Undo last bulk change") != null ? "Undo last bulk change" : "Applies to all calendar buttons", column);
+
+        internal static bool IsChecked(VisualElement toggle) => Texts(toggle).Contains("\u2713");
+
         /// <summary>"Assets/.../Pause128.png" becomes "Pause128".</summary>
         internal static string ShortName(string path) =>
             path == null ? null : System.IO.Path.GetFileNameWithoutExtension(path);
