@@ -3,6 +3,7 @@
 // UiComponent owns a RootElement whose children mirror its component children.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Mafi.Localization;
 using Mafi.Unity.UiToolkit.Component;
@@ -40,7 +41,8 @@ namespace Mafi.Unity.UiToolkit.Component
 {
     /// <summary>
     /// A UI component. Add, InsertAt, RemoveFromHierarchy and Clear keep the component children and
-    /// their elements (under ContentElement) in step.
+    /// their elements (under ContentElement) in step; a child whose element is moved directly within
+    /// ContentElement (RootElement.Insert) moves with it.
     /// </summary>
     public class UiComponent
     {
@@ -72,10 +74,10 @@ namespace Mafi.Unity.UiToolkit.Component
 
         public int ChildrenCount => m_children.Count;
 
-        public UiComponent this[int index] => m_children[index];
+        public UiComponent this[int index] => FollowElements()[index];
 
         /// <summary>A copy, so callers may move children while walking it.</summary>
-        public IEnumerable<UiComponent> AllChildren => m_children.ToArray();
+        public IEnumerable<UiComponent> AllChildren => FollowElements().ToArray();
 
         public Option<SimpleTooltipPromise> ExistingTooltip { get; internal set; }
 
@@ -99,6 +101,7 @@ namespace Mafi.Unity.UiToolkit.Component
             }
 
             component.RemoveFromHierarchy();
+            FollowElements();
             index = Math.Max(0, Math.Min(index, m_children.Count));
             VisualElement next = index < m_children.Count ? m_children[index].RootElement : null;
             int elementIndex = next != null && next.parent == ContentElement
@@ -132,7 +135,17 @@ namespace Mafi.Unity.UiToolkit.Component
             m_children.Clear();
         }
 
-        internal int IndexOfChild(UiComponent child) => m_children.IndexOf(child);
+        internal int IndexOfChild(UiComponent child) => FollowElements().IndexOf(child);
+
+        /// <summary>Puts the children in their elements' order (one whose element left ContentElement goes last).</summary>
+        private List<UiComponent> FollowElements()
+        {
+            UiComponent[] ordered = m_children.OrderBy(child => child.RootElement.parent == ContentElement
+                ? ContentElement.IndexOf(child.RootElement) : int.MaxValue).ToArray();
+            m_children.Clear();
+            m_children.AddRange(ordered);
+            return m_children;
+        }
 
         internal void SetGap(float gap)
         {
