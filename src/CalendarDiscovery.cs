@@ -591,6 +591,9 @@ namespace SexyCalendar
             if (changed)
             {
                 CommitButtonStateChange();
+                // A colour-only undo is not seen as a change by Refresh (the snapshots already
+                // hold the restored colour), so the settings window is redrawn here.
+                SexyCalendarController.RefreshSettingsWindow();
             }
         }
 
@@ -601,8 +604,9 @@ namespace SexyCalendar
         /// </summary>
         internal static void ResetButtonsToDefaults()
         {
-            // Forget every saved per-button value first.
+            // Forget every saved per-button value first, the colours cached on the buttons too.
             CalendarPreferences.PruneEntries(CalendarPreferences.EntryIds);
+            s_buttons.ForEach(button => button.IconColorHex = null);
             s_collapseFeatureEnabled = false;
             s_hoverRevealEnabled = false;
             s_isCollapsed = false;

@@ -64,7 +64,7 @@ namespace Mafi.Unity.UiToolkit.Component
         internal VisualElement ContentElement { get; private protected set; }
 
         /// <summary>False after Enabled(false): the control ignores clicks.</summary>
-        internal bool IsEnabled { get; set; } = true;
+        internal bool IsEnabled => RootElement.enabledSelf;
 
         public Option<UiComponent> Parent => m_parent;
 
@@ -258,10 +258,10 @@ namespace Mafi.Unity.UiToolkit.Component
             return component;
         }
 
-        /// <summary>Enabled(false) makes the control ignore clicks.</summary>
+        /// <summary>Enabled(false) shows the control disabled (its element's enabledSelf) and makes it ignore clicks.</summary>
         public static T Enabled<T>(this T component, bool enabled) where T : UiComponent
         {
-            component.IsEnabled = enabled;
+            component.RootElement.SetEnabled(enabled);
             return component;
         }
 

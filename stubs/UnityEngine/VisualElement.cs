@@ -31,6 +31,11 @@ namespace UnityEngine.UIElements
         public ResolvedStyle resolvedStyle { get; }
         public VisualElementScheduler schedule { get; }
 
+        /// <summary>False after SetEnabled(false): the element shows as disabled.</summary>
+        public bool enabledSelf { get; private set; } = true;
+
+        public void SetEnabled(bool value) => enabledSelf = value;
+
         /// <summary>Set only on a panel's visualTree root.</summary>
         internal RuntimePanel OwnerPanel { get; set; }
 

@@ -72,6 +72,35 @@ namespace SexyCalendar.Tests
             return shown;
         }
 
+        /// <summary>The open settings window's element, or null.</summary>
+        internal static VisualElement SettingsWindow(GameHost host)
+        {
+            VisualElement screen = host.UiRoot.RootElement;
+            return Enumerable.Range(0, screen.childCount).Select(i => screen[i])
+                .FirstOrDefault(e => Texts(e).Contains("Adaptive Calendar Buttons - Settings"));
+        }
+
+        /// <summary>The settings list's row of a button, by the name it shows (the row holds its cells, then icon and name).</summary>
+        internal static VisualElement ListRow(VisualElement window, string name) => Text(window, name).parent.parent;
+
+        /// <summary>The names the settings list shows, top to bottom.</summary>
+        internal static List<string> ListNames(VisualElement window)
+        {
+            VisualElement rows = ListRow(window, "Toggle pause").parent;
+            return Enumerable.Range(0, rows.childCount).Select(i => Texts(rows[i]).Last()).ToList();
+        }
+
+        /// <summary>The speed row's icon element showing this image ("Play128").</summary>
+        internal static VisualElement LiveIcon(GameHost host, string image) =>
+            Walk(host.SpeedRow.RootElement).First(e => ShortName(e.resolvedStyle.backgroundImage.texture?.name) == image);
+
+        /// <summary>Left-releases on a colour swatch, then clicks the popup's colour with this hex (its tooltip).</summary>
+        internal static void PickColour(VisualElement window, VisualElement swatch, string hex)
+        {
+            PointerUp(swatch, 0);
+            Click(Walk(Text(window, "Close").parent).First(e => e.tooltip == hex));
+        }
+
         /// <summary>"Assets/.../Pause128.png" becomes "Pause128".</summary>
         internal static string ShortName(string path) =>
             path == null ? null : System.IO.Path.GetFileNameWithoutExtension(path);
