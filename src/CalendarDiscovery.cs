@@ -1046,14 +1046,14 @@ namespace SexyCalendar
                 }
             }
 
-            ApplyVisibility();
-
             // Compared against the previous s_buttons before they are replaced.
             bool changed = HasChanged(latest, visible, latest.Count > 0 ? 1 : 0);
             s_buttons.Clear();
             s_buttons.AddRange(latest);
             s_visibleCount = visible;
             s_rowCount = latest.Count > 0 ? 1 : 0;
+            // Applied after s_buttons is replaced, so the icon colours are those just loaded.
+            ApplyVisibility();
 
             // This runs after s_buttons is updated. It only decides about pruning saved entries
             // and never changes the list.

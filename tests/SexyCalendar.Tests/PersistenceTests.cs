@@ -61,7 +61,7 @@ namespace SexyCalendar.Tests
 
             var next = new GameHost(freshEngine: false);
             next.Load();
-            next.Frames(40);
+            next.Frames(2);
             Assert.Equal(row, Player.ShownRow(next));
             Assert.Equal(tint, PauseTint(next));
             Player.Click(Player.Gear(next));
