@@ -68,7 +68,7 @@ namespace SexyCalendar.IsolatedTests
         }
 
         [Fact]
-        public void DirectionIsOfferedOnlyWhileTweaksHoldsTheCalendar()
+        public void DirectionIsOfferedOnceTweaksHoldsTheCalendarEvenIfItStartsLater()
         {
             LoadAndApplyTwoViews();
             Assert.DoesNotContain("Expand left", Player.Texts(m_host.UiRoot.RootElement));
