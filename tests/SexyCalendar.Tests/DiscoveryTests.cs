@@ -27,8 +27,8 @@ namespace SexyCalendar.Tests
             var host = new GameHost();
             host.RegisterMod(OtherMod, typeof(DiscoveryTests).Assembly);
             host.Load();
-            Row otherRow = AddOwnRow(host, new ButtonIconGlow("Assets/Other/Thing.png", () => { }));
-            AddOwnRow(host, MoriButton());
+            Row otherRow = Player.AddOwnRow(host, new ButtonIconGlow("Assets/Other/Thing.png", () => { }));
+            Player.AddOwnRow(host, MoriButton());
             host.Frames(5);
 
             Player.Click(Player.Gear(host));
@@ -39,9 +39,9 @@ namespace SexyCalendar.Tests
             Assert.Equal("Menu128", Player.ShortName(Player.IconOf(host.DateRow.RootElement[1])));
             Assert.Equal(DisplayStyle.Flex, host.DateRow.RootElement[1].resolvedStyle.display);
 
-            AddOwnRow(host, new ButtonIconGlow("Assets/Other/Late.png", () => { }));
+            Player.AddOwnRow(host, new ButtonIconGlow("Assets/Other/Late.png", () => { }));
             Assert.Single(ListedNames(host), OtherMod);
-            Player.Click(Player.Text(SettingsWindow(host), "Refresh"));
+            Player.Click(Player.Text(Player.SettingsWindow(host), "Refresh"));
             Assert.Equal(2, ListedNames(host).Count(name => name == OtherMod));
             Assert.Contains("Late", Player.ShownRow(host));
             host.Unload();
@@ -59,7 +59,7 @@ namespace SexyCalendar.Tests
             // Another mod's button with a speed icon is that mod's; so is a button class of its own
             // (named by the class's assembly, as it has no click action).
             host.SpeedRow.Add(new ButtonIconGlow("Assets/Unity/UserInterface/General/Play128.png", () => { }));
-            AddOwnRow(host, new ButtonOwn());
+            Player.AddOwnRow(host, new ButtonOwn());
             host.Frames(5);
 
             List<string> names = CalendarDiscovery.Snapshot().Buttons.Select(button => button.Name).ToList();
@@ -73,7 +73,7 @@ namespace SexyCalendar.Tests
             var host = Player.LoadedHost();
             VisualElement menu = host.DateRow.RootElement[1];
             host.SpeedRow.Add(host.DateRow[1]);
-            Row mixed = AddOwnRow(host, new ButtonIconGlow("Assets/Other/Thing.png", () => { }));
+            Row mixed = Player.AddOwnRow(host, new ButtonIconGlow("Assets/Other/Thing.png", () => { }));
             mixed.Add(new Mafi.Unity.UiToolkit.Library.Label("Caption".AsLoc()));
             host.Frames(31);
 
@@ -94,7 +94,7 @@ namespace SexyCalendar.Tests
                 for (int i = 0; i < 3; i++)
                 {
                     int slot = i / 2;
-                    AddOwnRow(host, new ButtonIconGlow("Assets/Other/Thing.png", () => slot.ToString()));
+                    Player.AddOwnRow(host, new ButtonIconGlow("Assets/Other/Thing.png", () => slot.ToString()));
                 }
                 host.Frames(5);
                 string[] ids = CalendarDiscovery.Snapshot().Buttons.Select(button => button.StableId).ToArray();
@@ -117,7 +117,7 @@ namespace SexyCalendar.Tests
             host.Load();
             host.Frames(1);
             // Added once the gear is in: one mod's button in a row of its own, Mori's after the gear.
-            AddOwnRow(host, new ButtonIconGlow("Assets/Other/Thing.png", () => { }));
+            Player.AddOwnRow(host, new ButtonIconGlow("Assets/Other/Thing.png", () => { }));
             host.SpeedRow.Add(MoriButton());
             host.Frames(31);
             List<string> settled = Player.ShownRow(host);
@@ -141,27 +141,11 @@ namespace SexyCalendar.Tests
         private static ButtonIconGlow MoriButton() =>
             new ButtonIconGlow("Assets/Mori/Hub.png", () => { }).Tooltip("Mori++ Suite: Overlord (Alt + W)".AsLoc());
 
-        /// <summary>Another mod's row of its own in the calendar, holding the button.</summary>
-        private static Row AddOwnRow(GameHost host, ButtonIconGlow button)
-        {
-            var row = new Row(2.px());
-            row.Add(button);
-            host.Calendar.Add(row);
-            return row;
-        }
-
-        private static VisualElement SettingsWindow(GameHost host)
-        {
-            VisualElement screen = host.UiRoot.RootElement;
-            return Enumerable.Range(0, screen.childCount).Select(i => screen[i])
-                .Single(e => Player.Text(e, "Adaptive Calendar Buttons - Settings") != null);
-        }
-
         /// <summary>The window's texts that name calendar buttons (or the menu), in list order.</summary>
         private static List<string> ListedNames(GameHost host)
         {
             var names = new HashSet<string>(Natives) { OtherMod, Mori, Gear, "Escape menu" };
-            return Player.Texts(SettingsWindow(host)).Where(names.Contains).ToList();
+            return Player.Texts(Player.SettingsWindow(host)).Where(names.Contains).ToList();
         }
     }
 }

@@ -12,10 +12,6 @@ namespace SexyCalendar.Tests
     {
         private const string Title = "Adaptive Calendar Buttons - Discovery";
 
-        /// <summary>The open discovery window's root, found by its title on the screen; null when closed.</summary>
-        private static VisualElement Window(GameHost host) =>
-            Player.Walk(host.UiRoot.RootElement).FirstOrDefault(e => e.parent == host.UiRoot.RootElement && Player.Text(e, Title) != null);
-
         [Fact]
         public void MiddleClickOnTheGearListsTheLiveButtonsAndRefreshRescans()
         {
@@ -26,7 +22,7 @@ namespace SexyCalendar.Tests
             VisualElement gear = Player.Gear(host);
 
             Player.PointerUp(gear, 2);
-            VisualElement window = Window(host);
+            VisualElement window = Player.Window(host, Title);
             Assert.NotNull(window);
             var texts = Player.Texts(window).ToList();
             Assert.Contains("Button 1: row 1 | ButtonIconGlow | visible", texts);
@@ -38,24 +34,24 @@ namespace SexyCalendar.Tests
             // A button another mod adds shows after Refresh, before the periodic rescan.
             int calls = 0;
             host.SpeedRow.Add(new ButtonIconGlow("Assets/Weather.png", () => calls++).Tooltip("Forecast".AsLoc()));
-            Assert.DoesNotContain("Name: Weather Mod", Player.Texts(Window(host)));
-            Player.Click(Player.Text(Window(host), "Refresh"));
-            texts = Player.Texts(Window(host)).ToList();
+            Assert.DoesNotContain("Name: Weather Mod", Player.Texts(Player.Window(host, Title)));
+            Player.Click(Player.Text(Player.Window(host, Title), "Refresh"));
+            texts = Player.Texts(Player.Window(host, Title)).ToList();
             Assert.Contains("Name: Weather Mod", texts);
             Assert.Contains("Tooltip: Forecast", texts);
             Assert.Equal(7, texts.Count(t => t.StartsWith("Button ")));
 
             // Escape in the frame it opened is declined; a second middle click closes it.
             Assert.False(host.PressEscape());
-            Assert.NotNull(Window(host));
+            Assert.NotNull(Player.Window(host, Title));
             Player.PointerUp(gear, 2);
-            Assert.Null(Window(host));
+            Assert.Null(Player.Window(host, Title));
 
             // Reopened, Escape a frame later closes it.
             Player.PointerUp(gear, 2);
             host.Frames(1);
             Assert.True(host.PressEscape());
-            Assert.Null(Window(host));
+            Assert.Null(Player.Window(host, Title));
             Assert.Equal(0, calls);
             host.Unload();
         }
@@ -66,7 +62,7 @@ namespace SexyCalendar.Tests
             GameHost host = Player.LoadedHost();
             CalendarDiscovery.SetShown(CalendarDiscovery.Snapshot().Buttons[0], false);
             Player.PointerUp(Player.Gear(host), 2);
-            var texts = Player.Texts(Window(host)).ToList();
+            var texts = Player.Texts(Player.Window(host, Title)).ToList();
             Assert.Contains("Button 1: row 1 | ButtonIconGlow | hidden", texts);
             Assert.Contains("Button 2: row 1 | ButtonIconGlow | visible", texts);
             host.Unload();

@@ -10,17 +10,10 @@ namespace SexyCalendar.Tests
         private const string Footer = "Applies to all calendar buttons";
         private const string Undo = "Undo last bulk change";
 
-        private static GameHost OpenSettings()
-        {
-            GameHost host = Player.LoadedHost();
-            Player.Click(Player.Gear(host));
-            return host;
-        }
-
         [Fact]
         public void EnabledTogglesHideAndShowButtonsOneOrAllAndUndoRestoresTheBulkChange()
         {
-            GameHost host = OpenSettings();
+            GameHost host = Player.OpenedSettings();
             Player.Click(Player.Toggle(host, "Game speed 1", 0));
             Assert.Equal(new[] { "Pause128", "FastForward128", "FastFastForward128", "FastFastFastForward128", "Calendar_Time" }, Player.ShownRow(host));
             Assert.False(Player.IsChecked(Player.Toggle(host, "Game speed 1", 0)));
@@ -38,7 +31,7 @@ namespace SexyCalendar.Tests
         [Fact]
         public void UndoRestoresThePriorStateAndIsDroppedByAnEditOrByClosing()
         {
-            GameHost host = OpenSettings();
+            GameHost host = Player.OpenedSettings();
             Player.Click(Player.Toggle(host, "Game speed 1", 0));
             Player.Click(Player.BulkToggle(host, 0));
             Assert.Equal(6, Player.ShownRow(host).Count);
@@ -61,7 +54,7 @@ namespace SexyCalendar.Tests
         [Fact]
         public void GearRowHasNoTogglesAndAHiddenButtonTheGameShowsIsHiddenAgain()
         {
-            GameHost host = OpenSettings();
+            GameHost host = Player.OpenedSettings();
             for (int column = 0; column < 3; column++)
             {
                 Assert.Null(Player.Toggle(host, "Adaptive Calendar Buttons", column));

@@ -18,13 +18,6 @@ namespace SexyCalendar.Tests
         /// <summary>A list row's colour swatch: the only child of its fourth cell (enabled, view 1, view 2, colour, name).</summary>
         private static VisualElement Swatch(VisualElement window, string name) => ListRow(window, name)[3][0];
 
-        private static GameHost OpenedSettings()
-        {
-            var host = LoadedHost();
-            Click(Gear(host));
-            return host;
-        }
-
         [Fact]
         public void PaletteColourTintsTheLiveIconAndOriginalPutsItsOwnTintBack()
         {

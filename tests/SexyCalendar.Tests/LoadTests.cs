@@ -52,7 +52,7 @@ namespace SexyCalendar.Tests
 
             // Nothing runs any more: a row another mod adds now is left alone (a live mod gathers
             // it at its next refresh, one every 31 frames, and hides the emptied row).
-            Row other = AddOwnRow(host);
+            Row other = Player.AddOwnRow(host, new ButtonIconGlow("Assets/Other/Late.png", () => { }));
             host.Frames(40);
             Assert.Equal(1, other.RootElement.childCount);
             Assert.Equal(DisplayStyle.Flex, other.RootElement.resolvedStyle.display);
@@ -63,20 +63,12 @@ namespace SexyCalendar.Tests
             var again = new GameHost(freshEngine: false);
             again.Load();
             again.Frames(1);
-            other = AddOwnRow(again);
+            other = Player.AddOwnRow(again, new ButtonIconGlow("Assets/Other/Late.png", () => { }));
             again.Frames(29);
             Assert.Equal(1, other.RootElement.childCount);
             again.Frames(2);
             Assert.Equal(0, other.RootElement.childCount);
             again.Unload();
-        }
-
-        private static Row AddOwnRow(GameHost host)
-        {
-            var row = new Row(2.px());
-            row.Add(new ButtonIconGlow("Assets/Other/Late.png", () => { }));
-            host.Calendar.Add(row);
-            return row;
         }
     }
 }

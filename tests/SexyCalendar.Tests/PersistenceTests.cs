@@ -17,14 +17,10 @@ namespace SexyCalendar.Tests
 
         private static string Saved() => PlayerPrefs.GetString(Key, null);
 
-        /// <summary>The settings window's row of the button with this name.</summary>
-        private static VisualElement RowOf(GameHost host, string name) =>
-            Player.Text(host.UiRoot.RootElement, name).parent.parent;
-
         /// <summary>Each window row as "name, Enabled mark, colour swatch tooltip", top to bottom.</summary>
         private static List<string> WindowRows(GameHost host)
         {
-            VisualElement rows = RowOf(host, "Toggle pause").parent;
+            VisualElement rows = Player.ListRow(host.UiRoot.RootElement, "Toggle pause").parent;
             return Enumerable.Range(0, rows.childCount).Select(i => rows[i])
                 .Select(r => string.Join(" ", Player.Texts(r).Last(), r[0].childCount > 0 ? Player.Texts(r[0]).First() : "-",
                     r[3].childCount > 0 ? r[3][0].tooltip : "-"))
@@ -40,11 +36,11 @@ namespace SexyCalendar.Tests
         {
             GameHost host = Player.LoadedHost(40);
             Player.Click(Player.Gear(host));
-            Player.Click(RowOf(host, "Game speed 1")[0][0]); // Enabled off
+            Player.Click(Player.ListRow(host.UiRoot.RootElement, "Game speed 1")[0][0]); // Enabled off
             host.Frames(20);
-            Player.PointerUp(RowOf(host, "Toggle pause")[3][0], 0); // colour swatch, then Red
+            Player.PointerUp(Player.ListRow(host.UiRoot.RootElement, "Toggle pause")[3][0], 0); // colour swatch, then Red
             Player.Click(Player.Walk(host.UiRoot.RootElement).First(e => e.tooltip == "#D25A5A"));
-            Player.PointerUp(RowOf(host, "Game speed 4–20"), 0); // select, then move up
+            Player.PointerUp(Player.ListRow(host.UiRoot.RootElement, "Game speed 4–20"), 0); // select, then move up
             Player.Click(Player.Walk(host.UiRoot.RootElement).First(e => Player.ShortName(Player.IconOf(e)) == "UpArrow128" && e.childCount > 0));
             host.Frames(29);
             Assert.Null(Saved()); // 49 frames after the first change, 29 after the last
@@ -68,7 +64,7 @@ namespace SexyCalendar.Tests
             Assert.Equal(window, WindowRows(next));
 
             string saved = Saved();
-            Player.Click(RowOf(next, "Game speed 2")[0][0]);
+            Player.Click(Player.ListRow(next.UiRoot.RootElement, "Game speed 2")[0][0]);
             Assert.Equal(saved, Saved());
             next.Unload(); // quitting within the 30 frames still writes the change
             Assert.Equal(2, Regex.Matches(Saved(), "\"Shown\":false").Count); // Game speed 1 and now 2

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using Mafi.Unity.UiToolkit.Component;
+using Mafi.Unity.UiToolkit.Library;
 using SexyCalendar.Example;
 using UnityEngine.UIElements;
 
@@ -16,6 +18,23 @@ namespace SexyCalendar.Tests
             host.Load();
             host.Frames(frames);
             return host;
+        }
+
+        /// <summary>A loaded host whose settings window the gear's left click has opened.</summary>
+        internal static GameHost OpenedSettings()
+        {
+            GameHost host = LoadedHost();
+            Click(Gear(host));
+            return host;
+        }
+
+        /// <summary>Another mod's row of its own in the calendar, holding the button.</summary>
+        internal static Row AddOwnRow(GameHost host, UiComponent button)
+        {
+            var row = new Row(2.px());
+            row.Add(button);
+            host.Calendar.Add(row);
+            return row;
         }
 
         internal static void Click(VisualElement element) => element.SendEvent(new ClickEvent());
@@ -72,16 +91,18 @@ namespace SexyCalendar.Tests
             return shown;
         }
 
-        /// <summary>The open settings window: the screen's child showing its title, or null.</summary>
-        internal static VisualElement SettingsWindow(GameHost host)
+        /// <summary>An open window: the screen's child showing this title, or null.</summary>
+        internal static VisualElement Window(GameHost host, string title)
         {
             VisualElement screen = host.UiRoot.RootElement;
             for (int i = 0; i < screen.childCount; i++)
             {
-                if (Texts(screen[i]).Contains("Adaptive Calendar Buttons - Settings")) return screen[i];
+                if (Texts(screen[i]).Contains(title)) return screen[i];
             }
             return null;
         }
+
+        internal static VisualElement SettingsWindow(GameHost host) => Window(host, "Adaptive Calendar Buttons - Settings");
 
         /// <summary>
         /// In the settings window, the check box of column 0 (Enabled), 1 (View 1) or 2 (View 2) in the

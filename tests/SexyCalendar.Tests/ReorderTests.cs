@@ -18,8 +18,7 @@ namespace SexyCalendar.Tests
         [Fact]
         public void SelectedRowMovesOnePlaceLaterInTheRowTheListAndTheSavedOrder()
         {
-            var host = LoadedHost();
-            Click(Gear(host));
+            var host = OpenedSettings();
             VisualElement window = SettingsWindow(host);
             string stripe = Colour(ListRow(window, "Game speed 1"));
 
@@ -44,8 +43,7 @@ namespace SexyCalendar.Tests
         [Fact]
         public void ArrowsAreDisabledWhereAMoveWouldDoNothing()
         {
-            var host = LoadedHost();
-            Click(Gear(host));
+            var host = OpenedSettings();
             VisualElement window = SettingsWindow(host);
             bool Up() => Arrow(SettingsWindow(host), "UpArrow128").enabledSelf;
             bool Down() => Arrow(SettingsWindow(host), "DownArrow128").enabledSelf;
