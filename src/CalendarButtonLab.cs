@@ -80,11 +80,14 @@ namespace SexyCalendar
 
         public bool OnEscape()
         {
+            // An Escape in the same frame the window opened is ignored, so the key press that
+            // opened it cannot close it; the handler stays, so a later Escape still does.
+            if (IsOpen && Time.frameCount <= m_openFrame)
+                return false;
+
+            // Otherwise the handler is removed and is re-added only on the next open.
             UnregisterEscapeHandler();
-            // Escape handlers are one-shot, so the handler is removed before any check and is
-            // re-added only on the next open. An Escape in the same frame the window opened is
-            // ignored, so the key press that opened it cannot close it.
-            if (!IsOpen || Time.frameCount <= m_openFrame)
+            if (!IsOpen)
                 return false;
 
             Close();

@@ -313,7 +313,9 @@ internal static class CalendarExpansionAnchor
             s_dragObserved = true;
             s_dragSuspended = true;
         }
-        else if (!s_dragSuspended)
+        // A resized panel moves the row's world position, so the anchor is left for Tick to re-read
+        // rather than corrected to.
+        else if (!s_dragSuspended && Approximately(GetPanelSize(s_target), s_panelSize))
         {
             CorrectToStoredRightEdge();
         }

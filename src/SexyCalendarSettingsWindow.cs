@@ -168,13 +168,16 @@ internal sealed class SexyCalendarSettingsWindow : Window, IRootEscapeHandler
 
     public bool OnEscape()
     {
-        // Unregistering before the checks means this window answers at most one Escape per open;
-        // reopening registers it again through OnOpenStart.
-        UnregisterEscapeHandler();
         // Escape arriving in the same frame the window opened is ignored, so the key press that
-        // opened the window cannot also close it. The handler is unregistered first in every case,
-        // so a declined Escape falls through to the game's own handling from then on.
-        if (!IsOpen || Time.frameCount <= m_openFrame)
+        // opened the window cannot also close it. The handler stays registered, so a later Escape
+        // still closes it.
+        if (IsOpen && Time.frameCount <= m_openFrame)
+        {
+            return false;
+        }
+        // Otherwise the handler is unregistered; reopening registers it again through OnOpenStart.
+        UnregisterEscapeHandler();
+        if (!IsOpen)
         {
             return false;
         }

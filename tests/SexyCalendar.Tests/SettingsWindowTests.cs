@@ -76,18 +76,12 @@ namespace SexyCalendar.Tests
         }
 
         [Fact]
-        public void EscapeIsIgnoredInTheOpeningFrameAndServesOncePerOpening()
+        public void EscapeIsIgnoredInTheOpeningFrameAndClosesTheWindowAFrameLater()
         {
             GameHost host = Player.LoadedHost();
-            VisualElement gear = Player.Gear(host);
-            Player.Click(gear);
-            Assert.False(host.PressEscape());
-            host.Frames(1);
+            Player.Click(Player.Gear(host));
             Assert.False(host.PressEscape());
             Assert.NotNull(Player.SettingsWindow(host));
-
-            Player.Click(gear);
-            Player.Click(gear);
             host.Frames(1);
             Assert.True(host.PressEscape());
             Assert.Null(Player.SettingsWindow(host));
