@@ -38,9 +38,9 @@ namespace SexyCalendar
         /// </summary>
         private static readonly HashSet<UiComponent> s_hidden = new HashSet<UiComponent>();
         /// <summary>
-        /// Despite the name, membership means the component is not shown while collapsed.
+        /// Membership means the component is not shown while collapsed.
         /// </summary>
-        private static readonly HashSet<UiComponent> s_collapsible = new HashSet<UiComponent>();
+        private static readonly HashSet<UiComponent> s_hiddenWhenCollapsed = new HashSet<UiComponent>();
         /// <summary>
         /// Membership means the component is not shown while expanded. These are only read while
         /// the collapse feature is on.
@@ -250,7 +250,7 @@ namespace SexyCalendar
             s_order.Clear();
             s_defaultVisualOrder.Clear();
             s_hidden.Clear();
-            s_collapsible.Clear();
+            s_hiddenWhenCollapsed.Clear();
             s_hiddenWhenExpanded.Clear();
             s_abandonedRows.Clear();
             s_assignedIds.Clear();
@@ -412,13 +412,13 @@ namespace SexyCalendar
                 return;
             }
 
-            bool changed = s_collapsible.Contains(button.Component) == shown;
+            bool changed = s_hiddenWhenCollapsed.Contains(button.Component) == shown;
             if (!changed)
             {
                 return;
             }
 
-            SetMembership(s_collapsible, button.Component, excluded: !shown);
+            SetMembership(s_hiddenWhenCollapsed, button.Component, excluded: !shown);
             CommitButtonStateChange();
         }
 
@@ -485,10 +485,10 @@ namespace SexyCalendar
                     continue;
                 }
 
-                bool current = !s_collapsible.Contains(button.Component);
+                bool current = !s_hiddenWhenCollapsed.Contains(button.Component);
                 if (current != shown)
                 {
-                    SetMembership(s_collapsible, button.Component, excluded: !shown);
+                    SetMembership(s_hiddenWhenCollapsed, button.Component, excluded: !shown);
                     changed = true;
                 }
             }
@@ -563,11 +563,11 @@ namespace SexyCalendar
 
                 if (button.CanCollapse)
                 {
-                    bool currentlyCollapsible = !s_collapsible.Contains(button.Component);
+                    bool currentlyShownWhenCollapsed = !s_hiddenWhenCollapsed.Contains(button.Component);
                     bool currentlyShownWhenExpanded = !s_hiddenWhenExpanded.Contains(button.Component);
-                    if (currentlyCollapsible != state.ShowWhenCollapsed)
+                    if (currentlyShownWhenCollapsed != state.ShowWhenCollapsed)
                     {
-                        SetMembership(s_collapsible, button.Component, excluded: !state.ShowWhenCollapsed);
+                        SetMembership(s_hiddenWhenCollapsed, button.Component, excluded: !state.ShowWhenCollapsed);
                         changed = true;
                     }
 
@@ -661,7 +661,7 @@ namespace SexyCalendar
                 if (button.CanCollapse)
                 {
                     bool speedMenu = IsSpeedPresetControl(button);
-                    SetMembership(s_collapsible, component, excluded: !speedMenu);
+                    SetMembership(s_hiddenWhenCollapsed, component, excluded: !speedMenu);
                     // Example: with hover reveal on, nothing is excluded while expanded. With it
                     // off, the speed controls show only when collapsed, so the two states swap.
                     SetMembership(s_hiddenWhenExpanded, component, excluded: !s_hoverRevealEnabled && speedMenu);
@@ -1167,15 +1167,15 @@ namespace SexyCalendar
         /// </summary>
         private static void RestoreDefaultVisibility()
         {
-            bool speedMenu = IsSpeedPlusPlusLoaded();
+            bool speedPlusPlusLoaded = IsSpeedPlusPlusLoaded();
 
             s_hidden.Clear();
-            s_collapsible.Clear();
+            s_hiddenWhenCollapsed.Clear();
             s_hiddenWhenExpanded.Clear();
             foreach (CalendarButtonSnapshot button in s_buttons)
             {
                 bool defaultHidden = button?.Component != null && button.CanHide
-                    && button.NativeSpeedSlot >= 0 && speedMenu;
+                    && button.NativeSpeedSlot >= 0 && speedPlusPlusLoaded;
                 if (defaultHidden)
                 {
                     s_hidden.Add(button.Component);
@@ -1537,7 +1537,7 @@ namespace SexyCalendar
             }
 
             s_hidden.RemoveWhere(component => !liveComponents.Contains(component));
-            s_collapsible.RemoveWhere(component => !liveComponents.Contains(component));
+            s_hiddenWhenCollapsed.RemoveWhere(component => !liveComponents.Contains(component));
             s_hiddenWhenExpanded.RemoveWhere(component => !liveComponents.Contains(component));
 
             foreach (CalendarButtonSnapshot button in eligible)
@@ -1559,7 +1559,7 @@ namespace SexyCalendar
                         s_hidden.Remove(component);
                     }
 
-                    s_collapsible.Remove(component);
+                    s_hiddenWhenCollapsed.Remove(component);
                     s_hiddenWhenExpanded.Remove(component);
                     button.IconColorHex = null;
                     continue;
@@ -1576,11 +1576,11 @@ namespace SexyCalendar
 
                 if (button.CanCollapse && !record.ShowWhenCollapsed)
                 {
-                    s_collapsible.Add(component);
+                    s_hiddenWhenCollapsed.Add(component);
                 }
                 else
                 {
-                    s_collapsible.Remove(component);
+                    s_hiddenWhenCollapsed.Remove(component);
                 }
 
                 // Records without ShowWhenExpanded count as shown while expanded.
@@ -1688,7 +1688,7 @@ namespace SexyCalendar
                 {
                     StableId = button.StableId,
                     Shown = button.CanHide ? !s_hidden.Contains(component) : true,
-                    ShowWhenCollapsed = button.CanCollapse ? !s_collapsible.Contains(component) : true,
+                    ShowWhenCollapsed = button.CanCollapse ? !s_hiddenWhenCollapsed.Contains(component) : true,
                     ShowWhenExpanded = button.CanCollapse ? !s_hiddenWhenExpanded.Contains(component) : true,
                     IconColorHex = button.IconColorHex
                 });
@@ -1887,27 +1887,27 @@ namespace SexyCalendar
         /// </summary>
         private static VisualElement ResolveSpeedPlusDisplayLabel()
         {
-            Type manager = null;
+            Type managerType = null;
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
-                manager = assembly.GetType("SpeedXX.SpeedXXManager", throwOnError: false);
-                if (manager != null)
+                managerType = assembly.GetType("SpeedXX.SpeedXXManager", throwOnError: false);
+                if (managerType != null)
                 {
                     break;
                 }
             }
 
-            if (manager == null)
+            if (managerType == null)
             {
                 return null;
             }
 
             try
             {
-                PropertyInfo instanceProperty = manager.GetProperty("Instance",
+                PropertyInfo instanceProperty = managerType.GetProperty("Instance",
                     BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
                 object instance = instanceProperty?.GetValue(null, null);
-                FieldInfo labelField = manager.GetField("_speedLabel",
+                FieldInfo labelField = managerType.GetField("_speedLabel",
                     BindingFlags.Instance | BindingFlags.NonPublic);
                 return labelField?.GetValue(instance) as VisualElement;
             }
@@ -2255,7 +2255,7 @@ namespace SexyCalendar
                 return true;
             }
 
-            return s_isCollapsed ? !s_collapsible.Contains(component) : !s_hiddenWhenExpanded.Contains(component);
+            return s_isCollapsed ? !s_hiddenWhenCollapsed.Contains(component) : !s_hiddenWhenExpanded.Contains(component);
         }
 
         private static void SetDisplay(UiComponent component, bool visible)
@@ -2271,7 +2271,7 @@ namespace SexyCalendar
             button.Index = index;
             button.Row = row;
             button.Hidden = s_hidden.Contains(button.Component);
-            button.ShowWhenCollapsed = !s_collapsible.Contains(button.Component);
+            button.ShowWhenCollapsed = !s_hiddenWhenCollapsed.Contains(button.Component);
             button.ShowWhenExpanded = !s_hiddenWhenExpanded.Contains(button.Component);
             // The colour is read back from the saved preferences, so a colour set but not yet
             // saved shows as none.
@@ -2387,9 +2387,9 @@ namespace SexyCalendar
 
                 if (promise != null)
                 {
-                    PropertyInfo text = promise.GetType().GetProperty("Text",
+                    PropertyInfo textProperty = promise.GetType().GetProperty("Text",
                         BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                    object value = text?.GetValue(promise, null);
+                    object value = textProperty?.GetValue(promise, null);
                     if (value is LocStrFormatted formatted && formatted.IsNotEmpty)
                     {
                         return formatted.Value.Trim();
@@ -2444,15 +2444,15 @@ namespace SexyCalendar
                 foreach (Delegate handler in action.GetInvocationList())
                 {
                     Assembly assembly = handler.Method?.DeclaringType?.Assembly;
-                    if (ModDisplayNameResolver.TryGet(assembly, out string actionName))
+                    if (ModDisplayNameResolver.TryGet(assembly, out string actionModName))
                     {
-                        return actionName;
+                        return actionModName;
                     }
                 }
             }
 
             Assembly visualAssembly = button?.Component?.GetType().Assembly;
-            return ModDisplayNameResolver.TryGet(visualAssembly, out string assemblyName) ? assemblyName : string.Empty;
+            return ModDisplayNameResolver.TryGet(visualAssembly, out string componentModName) ? componentModName : string.Empty;
         }
 
         private static bool HasSourcedTooltip(string tooltip)

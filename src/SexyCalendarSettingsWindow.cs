@@ -666,10 +666,10 @@ internal sealed class SexyCalendarSettingsWindow : Window, IRootEscapeHandler
         row.Add(CreateBulkColorCell(buttons));
         row.Add(CreateFooterDescription());
         wrapper.Add(row);
-        var reset = new ButtonText(Button.General, "Refresh".AsModLoc(), CalendarDiscovery.RefreshNow)
+        var refreshButton = new ButtonText(Button.General, "Refresh".AsModLoc(), CalendarDiscovery.RefreshNow)
             .Compact()
             .Width(112.px());
-        AddTooltip(reset, "Re-scan the live calendar for buttons added, removed, or changed by other mods. This does not reset your saved settings.");
+        AddTooltip(refreshButton, "Re-scan the live calendar for buttons added, removed, or changed by other mods. This does not reset your saved settings.");
         var resetDefaults = new ButtonText(Button.General, "Reset to defaults".AsModLoc(), null)
             .Compact()
             .Width(156.px());
@@ -715,7 +715,7 @@ internal sealed class SexyCalendarSettingsWindow : Window, IRootEscapeHandler
         // The resize grip is added directly to the root element so it sits beside the reset button
         // in the fixed footer.
         resetControls.RootElement.Add(m_verticalResizer.Grip);
-        resetRow.Add(reset, spacer, mixedLayout, resetControls);
+        resetRow.Add(refreshButton, spacer, mixedLayout, resetControls);
         wrapper.Add(resetRow);
         return wrapper;
     }
