@@ -961,8 +961,7 @@ namespace SexyCalendar
                 }
 
                 bool moriOverlord = IsMoriOverlordButton(button);
-                int speedSlot;
-                if (TryGetNativeSpeedSlot(button, target, out speedSlot))
+                if (TryGetNativeSpeedSlot(button, target, out int speedSlot))
                 {
                     button.NativeSpeedSlot = speedSlot;
                     button.Name = GetNativeSpeedTitle(speedSlot);

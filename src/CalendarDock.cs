@@ -230,7 +230,7 @@ namespace SexyCalendar
                 .BrightText()
                 .ReducedPadding();
             panel.BodyAdd(content);
-            return (UiComponent)panel;
+            return panel;
         }
 
         private static UiComponent CreateMouseActionRow(KeyCode mouseButton, string action)

@@ -110,8 +110,7 @@ internal static class CalendarExpansionAnchor
 
         // While the drag is in progress the position belongs to Tweaks++, so no correction runs
         // until the drag ends.
-        bool dragging = GetBoolProperty(s_manipulator, "IsDragging");
-        if (dragging)
+        if (GetBoolProperty(s_manipulator, "IsDragging"))
         {
             s_dragObserved = true;
             s_dragSuspended = true;

@@ -339,7 +339,7 @@ namespace SexyCalendar
         internal static void ResetRevealedIconColor()
         {
             // Same colour ResetRuntimeState uses as the default.
-            string hex = "#F1C240";
+            string hex = CalendarIconColors.DefaultRevealedColorHex;
             if (string.Equals(RevealedIconColorHex, hex, StringComparison.OrdinalIgnoreCase))
             {
                 return;
@@ -458,7 +458,7 @@ namespace SexyCalendar
             CollapseFeatureEnabled = false;
             HoverRevealEnabled = false;
             ExpandLeft = true;
-            RevealedIconColorHex = "#F1C240";
+            RevealedIconColorHex = CalendarIconColors.DefaultRevealedColorHex;
             SettingsWindowHeight = DefaultSettingsWindowHeight;
             s_dirty = false;
             s_saveFramesRemaining = 0;
